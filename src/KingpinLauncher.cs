@@ -863,6 +863,26 @@ namespace Kingpin.Launcher
         }
 
         public static string DevFile { get; private set; } = "";
-        public static void LoadDevOverride(string exeDir) { }
+        // launcher-dev.txt beside the exe: server=http://127.0.0.1:PORT, server_key=..., key=ID <RSAKeyValue>...
+        public static void LoadDevOverride(string exeDir)
+        {
+            string path = Path.Combine(exeDir, "launcher-dev.txt");
+            if (!File.Exists(path)) return;
+            DevMode = true;
+            DevFile = path;
+            Settings dev = Settings.Load(path);
+            string server = dev.Get("server", "").TrimEnd('/');
+            if (server.Length > 0)
+            {
+                Api.Base = server;
+                GameManifestUrl = server + "/files/manifest-windows.json";
+                LauncherManifestUrl = server + "/files/manifest-launcher.json";
+                NewsUrl = server + "/files/news.json";
+                _devOrigins = new[] { server };
+            }
+            if (dev.Get("server_key", "").Length > 0) Api.ServerKey = dev.Get("server_key", "");
+            string[] key = dev.Get("key", "").Split(new[] { ' ' }, 2);
+            if (key.Length == 2) _devKeys = new[] { new Drarozo.Net.UpdateKey { Id = key[0], PublicKeyXml = key[1] } };
+        }
     }
 }
