@@ -93,10 +93,10 @@ namespace Drarozo.Net
         {
             try
             {
-                using (var rsa = new RSACryptoServiceProvider())
+                using (RSA rsa = RSA.Create())
                 {
                     rsa.FromXmlString(key.PublicKeyXml);
-                    return rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), sig);
+                    return rsa.VerifyData(payload, sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
             catch (Exception) { return false; }
