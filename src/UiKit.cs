@@ -58,6 +58,9 @@ namespace Kingpin.Launcher
             });
             titleBar.MouseLeftButtonDown += (s, e) =>
             {
+                // A press on a clickable part of the bar that isn't a Button (the account chip) stays its own.
+                for (var d = e.OriginalSource as Visual; d != null && d != titleBar; d = VisualTreeHelper.GetParent(d) as Visual)
+                    if (d is FrameworkElement f && f.Cursor == Cursors.Hand) return;
                 if (e.ClickCount == 2 && resizable)
                     window.WindowState = window.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
                 else
