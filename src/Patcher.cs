@@ -88,11 +88,8 @@ namespace Kingpin.Launcher
         public static bool TryRead(string text, UpdatePolicy policy, UpdateManifest m, out PatchManifest pm, out string why)
         {
             pm = null;
-            string keyId; byte[] payload, sig;
-            if (!PatchManifest.TryReadEnvelope(text, out keyId, out payload, out sig, out why)) return false;
-            UpdateKey key = policy.Keys == null ? null : policy.Keys.FirstOrDefault(k => k != null && k.Id == keyId);
-            if (key == null) { why = "unknown signing key " + keyId; return false; }
-            if (!UpdateManifest.Verify(payload, sig, key)) { why = "bad signature"; return false; }
+            byte[] payload;
+            if (!UpdateManifest.TryOpen(text, policy, out payload, out why)) return false;
             string json;
             try { json = new System.Text.UTF8Encoding(false, true).GetString(payload); }
             catch (ArgumentException) { why = "payload isn't UTF-8"; return false; }

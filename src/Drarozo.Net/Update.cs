@@ -102,17 +102,24 @@ namespace Drarozo.Net
             catch (Exception) { return false; }
         }
 
-        // The envelope {"format":1,"key":id,"payload":base64,"sig":base64}, signed by one of
-        // policy.Keys, around the manifest itself.
-        public static bool TryRead(string text, UpdatePolicy policy, out UpdateManifest manifest, out string error)
+        // The envelope {"format":1,"key":id,"payload":base64,"sig":base64}: its payload, once one of policy.Keys signed it.
+        public static bool TryOpen(string text, UpdatePolicy policy, out byte[] payload, out string error)
         {
-            manifest = null;
             string keyId;
-            byte[] payload, sig;
+            byte[] sig;
             if (!Kingpin.Launcher.PatchManifest.TryReadEnvelope(text, out keyId, out payload, out sig, out error)) return false;
             UpdateKey key = (policy.Keys ?? new UpdateKey[0]).FirstOrDefault(k => k != null && k.Id == keyId);
             if (key == null) { error = "unknown signing key " + keyId; return false; }
             if (!Verify(payload, sig, key)) { error = "bad signature"; return false; }
+            return true;
+        }
+
+        // The release manifest in a signed envelope.
+        public static bool TryRead(string text, UpdatePolicy policy, out UpdateManifest manifest, out string error)
+        {
+            manifest = null;
+            byte[] payload;
+            if (!TryOpen(text, policy, out payload, out error)) return false;
 
             Dictionary<string, object> o;
             try { o = Kingpin.Launcher.Json.Obj(new UTF8Encoding(false, true).GetString(payload)); }
