@@ -266,7 +266,7 @@ namespace Kingpin.Launcher
 			Ui(() =>
 			{
 				StatusText.Text = text;
-				_bytes = text.StartsWith(Strings.T("step.download", "").Trim()) || text.StartsWith(Strings.T("step.selfupdate", "").Trim());
+				_bytes = text.StartsWith(Strings.T("step.download").Split('{')[0].Trim()) || text.StartsWith(Strings.T("step.selfupdate").Split('{')[0].Trim());
 			});
 		}
 
