@@ -26,7 +26,7 @@ namespace Kingpin.Launcher
 		public long UpdateBytes { get; private set; } = -1L;
 		public bool PatchUpdates = true;
 
-		public static readonly string[] KeepFiles = new[] { "server.txt", "update-dev.txt", "launcher.txt" };
+		public static readonly string[] KeepFiles = new[] { ServerTxt.FileName, "update-dev.txt", "launcher.txt" };
 
 		private string BlobDir
 		{
@@ -197,7 +197,7 @@ namespace Kingpin.Launcher
 				return false;
 			}
 
-			long needed = patch.TotalSize() + plan.Download.Values.Sum(b => b.Size + b.GzSize) + 67108864L;
+			long needed = patch.TotalSize() + plan.Download.Values.Sum(b => b.Size + b.GzSize) + 64L * 1024 * 1024;
 			if (!HasRoom(Install.Root, needed))
 				throw new IOException(Strings.T("err.space", Downloader.Size(needed)));
 
@@ -224,7 +224,7 @@ namespace Kingpin.Launcher
 			string stage = Install.GameDir + ".new";
 			DeleteDir(stage);
 			var files = Patcher.Assemble(plan, Install.GameDir, BlobDir, stage, progress, cancel);
-			if (!File.Exists(Path.Combine(stage, "Kingpin Legacy.exe")) || !Directory.Exists(Path.Combine(stage, "Kingpin Legacy_Data")))
+			if (!File.Exists(Path.Combine(stage, Config.GameExe)) || !Directory.Exists(Path.Combine(stage, Config.GameData)))
 				throw new InvalidDataException("the patched copy doesn't contain Kingpin Legacy.exe and its Kingpin Legacy_Data folder");
 			new Installed { Version = manifest.Version, File = manifest.File, Sha256 = manifest.Sha256 }.Write(stage);
 			WriteFileList(stage, files);
@@ -253,15 +253,15 @@ namespace Kingpin.Launcher
 			{
 				if (only == null)
 				{
-					bool hasExe = archive.Entries.Any(e => e.FullName.Replace('\\', '/') == "Kingpin Legacy.exe");
-					bool hasData = archive.Entries.Any(e => e.FullName.Replace('\\', '/').StartsWith("Kingpin Legacy_Data/", StringComparison.Ordinal));
+					bool hasExe = archive.Entries.Any(e => e.FullName.Replace('\\', '/') == Config.GameExe);
+					bool hasData = archive.Entries.Any(e => e.FullName.Replace('\\', '/').StartsWith(Config.GameData + "/", StringComparison.Ordinal));
 					if (!hasExe || !hasData)
 						throw new InvalidDataException("the update doesn't contain Kingpin Legacy.exe and its Kingpin Legacy_Data folder");
 				}
 
 				long total = archive.Entries.Sum(e => e.Length);
 				long done = 0L;
-				var buffer = new byte[1048576];
+				var buffer = new byte[1 << 20];
 				foreach (ZipArchiveEntry entry in archive.Entries)
 				{
 					cancel.ThrowIfCancellationRequested();
@@ -482,7 +482,7 @@ namespace Kingpin.Launcher
 		{
 			var running = new List<Process>();
 			string root = Path.GetFullPath(Install.GameDir).TrimEnd('\\') + "\\";
-			foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("Kingpin Legacy.exe")))
+			foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Config.GameExe)))
 			{
 				try
 				{

@@ -47,7 +47,7 @@ namespace Kingpin.Launcher {
             s.Save();
 
             Log.To(install.LogDir);
-            Log.Info("launcher 1.4.0 installed to " + install.LauncherDir
+            Log.Info("launcher " + Config.LauncherVersion + " installed to " + install.LauncherDir
                 + (install.IsTest ? " (TEST profile)" : ""));
 
             MakeShortcut(StartMenuShortcut(install), install.LauncherPath, install.LauncherDir,
@@ -61,7 +61,7 @@ namespace Kingpin.Launcher {
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(install.RegistryKey)) {
                 k.SetValue("InstallRoot", install.Root);
                 k.SetValue("LauncherPath", install.LauncherPath);
-                k.SetValue("LauncherVersion", "1.4.0");
+                k.SetValue("LauncherVersion", Config.LauncherVersion);
             }
             return s;
         }
@@ -79,8 +79,8 @@ namespace Kingpin.Launcher {
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(install.UninstallKey)) {
                     k.SetValue("DisplayName", install.DisplayName);
                     k.SetValue("DisplayIcon", install.LauncherPath + ",0");
-                    k.SetValue("DisplayVersion", gameVersion.Length > 0 ? gameVersion : "1.4.0");
-                    k.SetValue("Publisher", "Kingpin Legacy");
+                    k.SetValue("DisplayVersion", gameVersion.Length > 0 ? gameVersion : Config.LauncherVersion);
+                    k.SetValue("Publisher", Config.Publisher);
                     k.SetValue("InstallLocation", install.Root);
                     k.SetValue("UninstallString", "\"" + install.LauncherPath + "\" --uninstall");
                     k.SetValue("URLInfoAbout", "https://www.game-home.example/");

@@ -711,7 +711,7 @@ namespace Kingpin.Launcher
             long at;
             return long.TryParse(s.Get("at", ""), NumberStyles.Integer,
                        CultureInfo.InvariantCulture, out at)
-                   && now - at <= 14L * 86400 && !(at > now + 86400);
+                   && now - at <= TicketDays * 86400L && !(at > now + 86400);
         }
 
         public static bool Report(Install install, long now)

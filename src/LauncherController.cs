@@ -345,7 +345,7 @@ namespace Kingpin.Launcher
 		{
 			var game = _updater.Current != null ? _updater.Current.Version : null;
 			Versions.Text = (string.IsNullOrEmpty(game) ? "" : Strings.T("ver.game", game) + "   ·   ")
-				+ Strings.T("ver.launcher", "1.4.0") + (Config.DevMode ? "   ·   DEV" : "");
+				+ Strings.T("ver.launcher", Config.LauncherVersion) + (Config.DevMode ? "   ·   DEV" : "");
 			SetAbout.Text = Versions.Text;
 		}
 

@@ -23,7 +23,7 @@ namespace Kingpin.Launcher
         public const int MaxFiles = 100000;
 
         public string Product = "kingpin-legacy";
-        public string Platform = "windows-files";
+        public string Platform = PlatformName;
         public string Version = "";
         public string Zip = ""; // name of the archive the file name will come from
         public string ZipSha256 = "";

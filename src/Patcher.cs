@@ -79,7 +79,7 @@ namespace Kingpin.Launcher
             string url = ManifestUrlFor(m, out baseUrl);
             if (url.Length == 0) { why = "no file manifest name"; return false; }
             string text, whyHttp;
-            text = Downloader.GetText(url, 16 * 1024 * 1024, out whyHttp, false);
+            text = Downloader.GetText(url, PatchManifest.MaxChars, out whyHttp, false);
             if (text == null) { why = "no file manifest (" + whyHttp + ")"; return false; }
             return TryRead(text, policy, m, out pm, out why);
         }
@@ -97,8 +97,8 @@ namespace Kingpin.Launcher
             if (pm.Version != m.Version || pm.Zip != m.File || pm.ZipSha256 != m.Sha256) {
                 why = "file manifest is for another release (" + pm.Version + ")"; pm = null; return false;
             }
-            bool hasExe = pm.Files.Any(f => f.Path == "Kingpin Legacy.exe");
-            bool hasData = pm.Files.Any(f => f.Path.StartsWith("Kingpin Legacy_Data/", StringComparison.Ordinal));
+            bool hasExe = pm.Files.Any(f => f.Path == Config.GameExe);
+            bool hasData = pm.Files.Any(f => f.Path.StartsWith(Config.GameData + "/", StringComparison.Ordinal));
             if (!hasExe || !hasData) {
                 why = "file manifest doesn't hold Kingpin Legacy.exe and Kingpin Legacy_Data"; pm = null; return false;
             }

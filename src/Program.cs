@@ -47,14 +47,14 @@ namespace Kingpin.Launcher
                 e.Handled = true;
             };
             try { UiKit.LoadTheme(app); }
-            catch (Exception ex) { Log.Error("theme: " + ex); MessageBox.Show(ex.Message, "Kingpin Legacy"); return 1; }
+            catch (Exception ex) { Log.Error("theme: " + ex); MessageBox.Show(ex.Message, Config.ProductName); return 1; }
 
             Window win;
             if (installed)
             {
                 _install = settings.ToInstall(Path.GetDirectoryName(appDir));
                 Log.To(_install.LogDir);
-                Log.Info("launcher 1.4.0 start: " + string.Join(" ", args) + (Config.DevMode ? " [DEV]" : ""));
+                Log.Info("launcher " + Config.LauncherVersion + " start: " + string.Join(" ", args) + (Config.DevMode ? " [DEV]" : ""));
                 SelfUpdater.CleanUp(appDir);                // a previous run's leftovers, if any
                 if (Has(args, "--uninstall"))
                     win = UninstallWindow(_install);
@@ -80,7 +80,7 @@ namespace Kingpin.Launcher
                     Root = ArgValue(args, "--root") ?? Install.DefaultRoot(test),
                     Profile = test ? "test" : "",
                 };
-                Log.Info("setup 1.4.0 start: " + string.Join(" ", args) + (Config.DevMode ? " [DEV]" : ""));
+                Log.Info("setup " + Config.LauncherVersion + " start: " + string.Join(" ", args) + (Config.DevMode ? " [DEV]" : ""));
                 // An installed launcher is started instead of setup; --reinstall and --demo always
                 // show setup.
                 if (!Has(args, "--reinstall") && !Has(args, "--demo") && StartInstalledLauncher(_install)) return 0;
@@ -358,12 +358,12 @@ namespace Kingpin.Launcher
                     Log.Warn("launcher manifest refused: " + err);
                     return false;
                 }
-                if (m.ActionFor("1.4.0") != UpdateAction.Update)
+                if (m.ActionFor(Config.LauncherVersion) != UpdateAction.Update)
                 {
-                    Log.Info("launcher 1.4.0 is up to date (newest " + m.Version + ")");
+                    Log.Info("launcher " + Config.LauncherVersion + " is up to date (newest " + m.Version + ")");
                     return false;
                 }
-                Log.Info("launcher update 1.4.0 -> " + m.Version);
+                Log.Info("launcher update " + Config.LauncherVersion + " -> " + m.Version);
                 status?.Invoke(Strings.T("step.selfupdate", m.Version));
 
                 string currentExe = Process.GetCurrentProcess().MainModule.FileName;
@@ -376,7 +376,7 @@ namespace Kingpin.Launcher
                 GameUpdater.TryDelete(newPath);
                 using (var zip = ZipFile.OpenRead(zipPath))
                 {
-                    var entry = zip.Entries.FirstOrDefault(x => string.Equals(x.FullName, "KingpinLauncher.exe", StringComparison.OrdinalIgnoreCase))
+                    var entry = zip.Entries.FirstOrDefault(x => string.Equals(x.FullName, Config.LauncherExe, StringComparison.OrdinalIgnoreCase))
                                 ?? throw new InvalidDataException("the launcher update has no KingpinLauncher.exe");
                     entry.ExtractToFile(newPath, true);
                 }
@@ -403,7 +403,7 @@ namespace Kingpin.Launcher
                 return true;
             }
             catch (OperationCanceledException) { return false; }
-            catch (Exception e) { Log.Warn("self-update failed (keeping 1.4.0): " + e.Message); return false; }
+            catch (Exception e) { Log.Warn("self-update failed (keeping " + Config.LauncherVersion + "): " + e.Message); return false; }
         }
     }
 

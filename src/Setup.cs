@@ -179,8 +179,8 @@ public sealed class SetupController
 
             string chosen = dlg.SelectedPath;
             bool empty = !Directory.Exists(chosen) || !Directory.EnumerateFileSystemEntries(chosen).Any();
-            if (!empty && !Path.GetFileName(chosen.TrimEnd('\\')).Equals("Kingpin Legacy", StringComparison.OrdinalIgnoreCase))
-                chosen = Path.Combine(chosen, "Kingpin Legacy");
+            if (!empty && !Path.GetFileName(chosen.TrimEnd('\\')).Equals(Config.ProductName, StringComparison.OrdinalIgnoreCase))
+                chosen = Path.Combine(chosen, Config.ProductName);
 
             _install.Root = chosen;
             FolderPath.Text = chosen;

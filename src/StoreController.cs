@@ -439,7 +439,7 @@ namespace Kingpin.Launcher
                 FontSize = 13, VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(12, 0, 0, 0)
             };
-            how.Click += delegate { UiKit.OpenUrl("https://game.example/beta.html#payback"); };
+            how.Click += delegate { UiKit.OpenUrl(Config.PaybackPage); };
             DockPanel.SetDock(how, Dock.Right);
             row.Children.Add(how);
             var words = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -774,7 +774,7 @@ namespace Kingpin.Launcher
             Box(Strings.T(sub ? "buy.c.beta.sub" : "buy.c.beta"));
             var terms = Add(new Button { Content = Strings.T("buy.terms"), Style = (Style)R["LinkButton"], FontSize = 12,
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10) });
-            terms.Click += delegate { UiKit.OpenUrl("https://game.example/terms.html"); };
+            terms.Click += delegate { UiKit.OpenUrl(Config.TermsPage); };
             return boxes;
         }
 
