@@ -445,8 +445,7 @@ namespace Kingpin.Launcher
 
         public static Tokens AuthenticateDevice(string deviceId, Dictionary<string, string> vars)
         {
-            string id = "/v2/account/authenticate/device?create=true";
-            string json = Send(id, Json.Write(new Dictionary<string, object>
+            string json = Send("/v2/account/authenticate/device?create=true", Json.Write(new Dictionary<string, object>
             {
                 { "id", deviceId }, { "vars", vars }
             }), null);

@@ -143,8 +143,7 @@ namespace Kingpin.Launcher
 				System.Windows.Application.Current.Shutdown();
 				return;
 			}
-			var install = _install;
-			Task.Run(() => Attribution.Report(install, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+			Task.Run(() => Attribution.Report(_install, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
 			await CheckGame(_forceUpdate || _settings.GetBool("auto_update", true));
 		}
 

@@ -292,8 +292,7 @@ public sealed class SetupController
                 // Remember where this copy came from, then tell the site.
                 long attributedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 Attribution.Remember(_install, _sourceTag, shareSource, attributedAt);
-                var forInstall = _install;
-                Task.Run(() => Attribution.Report(forInstall, attributedAt));
+                Task.Run(() => Attribution.Report(_install, attributedAt));
 
                 var updater = new GameUpdater(_install);
                 GameState state = updater.Check();

@@ -484,7 +484,7 @@ namespace Kingpin.Launcher
                 Padding = new Thickness(16, 12, 16, 12), Margin = new Thickness(0, 4, 0, 8),
                 Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x33, 0xD9, 0xA6, 0x48))
             };
-            var sp = new StackPanel() as StackPanel;
+            var sp = new StackPanel();
             box.Child = sp;
             sp.Children.Add(new TextBlock { Text = Strings.T("store.age.title"), Style = (Style)R["Head"], FontSize = 18 });
             sp.Children.Add(new TextBlock
@@ -535,7 +535,7 @@ namespace Kingpin.Launcher
             else
                 art.Children.Add(new Image { Source = UiKit.Image("img/emblem.png"), Width = 74, Height = 74, Opacity = 0.85 });
             stack.Children.Add(art);
-            body = new StackPanel() as StackPanel;
+            body = new StackPanel();
             body.Margin = new Thickness(14, 10, 14, 14);
             stack.Children.Add(body);
             card.Child = stack;
@@ -617,14 +617,14 @@ namespace Kingpin.Launcher
                 bool ending = Json.Bool(mine, "cancel_at_end");
                 CardLine(b, ending ? Strings.T("store.sub.ending", ends) : Strings.T("store.sub.active", ends),
                     ending ? "Danger" : "Ok", 13);
-                var new2 = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+                var buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
                 var manage = new Button
                 {
                     Content = Strings.T("store.sub.manage"), Style = (Style)R["GhostButton"],
                     FontSize = 13, Margin = new Thickness(0, 0, 8, 6)
                 };
                 manage.Click += async delegate { await OpenFromRpc("beta_web_portal", null); };
-                new2.Children.Add(manage);
+                buttons.Children.Add(manage);
                 var change = new Button
                 {
                     Content = ending ? Strings.T("store.sub.resume") : Strings.T("store.sub.cancel"),
@@ -635,8 +635,8 @@ namespace Kingpin.Launcher
                     if (ending) SubChange("beta_web_sub_resume", mine);
                     else CancelDialog(p, mine);
                 };
-                new2.Children.Add(change);
-                b.Children.Add(new2);
+                buttons.Children.Add(change);
+                b.Children.Add(buttons);
             }
             else
             {
@@ -780,7 +780,7 @@ namespace Kingpin.Launcher
 
         static void NeedAll(List<CheckBox> boxes, Button go)
         {
-            Action check = delegate { go.IsEnabled = StoreController.AllTicked(boxes.Select(delegate(CheckBox b) { return b.IsChecked == true; })); };
+            Action check = delegate { go.IsEnabled = AllTicked(boxes.Select(delegate(CheckBox b) { return b.IsChecked == true; })); };
             foreach (var b in boxes) { b.Checked += delegate { check(); }; b.Unchecked += delegate { check(); }; }
             check();
         }

@@ -34,7 +34,7 @@ namespace Kingpin.Launcher
         // The shop strings, built from StoreTable the first time they are needed.
         static Dictionary<string, Dictionary<string, string>> _store;
         static Dictionary<string, Dictionary<string, string>> Store {
-            get { return _store ?? (_store = BuildTableStore()); }
+            get { return _store ?? (_store = ReadStoreTable()); }
         }
 
         // One line per key: the key, then one column per language, in the order of Languages.
@@ -840,7 +840,7 @@ buy.badlink|The payment link looked wrong, so it wasn't opened.|Der Zahlungslink
         }
 
         // Builds the launcher-UI store strings or throws on any malformed line.
-        static Dictionary<string, Dictionary<string, string>> BuildTableStore()
+        static Dictionary<string, Dictionary<string, string>> ReadStoreTable()
         {
             var d = new Dictionary<string, Dictionary<string, string>>();
             foreach (var lang in Languages) d[lang] = new Dictionary<string, string>();
