@@ -269,7 +269,7 @@ namespace Kingpin.Launcher
         public int FastMs = 3000, SlowMs = 6000, FastForMs = 120000;
         public long MaxMs = 40L * 60 * 1000;
 
-        public OrderResult Wait(string sessionId, System.Threading.CancellationToken cancel,
+        public OrderResult Wait(string sessionId, CancellationToken cancel,
                                 Action<string> status = null)
         {
             long started = NowMs();
@@ -827,9 +827,9 @@ namespace Kingpin.Launcher
         private static Drarozo.Net.UpdateKey[] _devKeys;
 
         // Manifest and news addresses.
-        public static string GameManifestUrl = Config.ReleaseFiles + "manifest-windows.json";
-        public static string LauncherManifestUrl = Config.ReleaseFiles + "manifest-launcher.json";
-        public static string NewsUrl = Config.ReleaseFiles + "news.json";
+        public static string GameManifestUrl = ReleaseFiles + "manifest-windows.json";
+        public static string LauncherManifestUrl = ReleaseFiles + "manifest-launcher.json";
+        public static string NewsUrl = ReleaseFiles + "news.json";
 
         // A transport-free policy per update job.
         public static Drarozo.Net.UpdatePolicy GamePolicy()

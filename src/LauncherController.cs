@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Kingpin.Launcher;
 
 namespace Kingpin.Launcher
 {
@@ -20,10 +19,10 @@ namespace Kingpin.Launcher
 	/// </summary>
 	public sealed class LauncherController
 	{
-		public System.Windows.Window Window { get { return _w; } }
+		public Window Window { get { return _w; } }
 		public StoreController Store { get; private set; }
 
-		private readonly System.Windows.Window _w;
+		private readonly Window _w;
 		private readonly Install _install;
 		private readonly Settings _settings;
 		private readonly GameUpdater _updater;
@@ -34,12 +33,12 @@ namespace Kingpin.Launcher
 		private List<NewsItem> _news = new List<NewsItem>();
 		private Process _game;
 
-		private readonly System.Windows.Controls.Image Art;
+		private readonly Image Art;
 		private readonly TextBlock StatusText, Percent, Detail, Versions;
 		private readonly TextBlock HeadTag, HeadTitle, HeadBody;
 		private readonly TextBlock SetFolder, SetNote, SetAbout;
 		private readonly ProgressBar Bar;
-		private readonly System.Windows.Controls.Button PlayBtn, AnywayBtn, CancelBtn, HeadMore, MaxBtn;
+		private readonly Button PlayBtn, AnywayBtn, CancelBtn, HeadMore, MaxBtn;
 		private readonly StackPanel NewsList;
 		private readonly Grid SettingsLayer;
 		private readonly Border HeadPill;
@@ -58,9 +57,9 @@ namespace Kingpin.Launcher
 
 			_w = UiKit.LoadWindow("ui/LauncherWindow.xaml");
 			_w.Title = install.DisplayName;
-			var root = (System.Windows.FrameworkElement)_w.Content;
+			var root = (FrameworkElement)_w.Content;
 
-			Art = UiKit.Find<System.Windows.Controls.Image>(root, "Art");
+			Art = UiKit.Find<Image>(root, "Art");
 			StatusText = UiKit.Find<TextBlock>(root, "StatusText");
 			Percent = UiKit.Find<TextBlock>(root, "Percent");
 			Detail = UiKit.Find<TextBlock>(root, "Detail");
@@ -69,12 +68,12 @@ namespace Kingpin.Launcher
 			HeadTitle = UiKit.Find<TextBlock>(root, "HeadTitle");
 			HeadBody = UiKit.Find<TextBlock>(root, "HeadBody");
 			HeadPill = UiKit.Find<Border>(root, "HeadPill");
-			HeadMore = UiKit.Find<System.Windows.Controls.Button>(root, "HeadMore");
+			HeadMore = UiKit.Find<Button>(root, "HeadMore");
 			Bar = UiKit.Find<ProgressBar>(root, "Bar");
-			PlayBtn = UiKit.Find<System.Windows.Controls.Button>(root, "PlayBtn");
-			AnywayBtn = UiKit.Find<System.Windows.Controls.Button>(root, "AnywayBtn");
-			CancelBtn = UiKit.Find<System.Windows.Controls.Button>(root, "CancelBtn");
-			MaxBtn = UiKit.Find<System.Windows.Controls.Button>(root, "MaxBtn");
+			PlayBtn = UiKit.Find<Button>(root, "PlayBtn");
+			AnywayBtn = UiKit.Find<Button>(root, "AnywayBtn");
+			CancelBtn = UiKit.Find<Button>(root, "CancelBtn");
+			MaxBtn = UiKit.Find<Button>(root, "MaxBtn");
 			NewsList = UiKit.Find<StackPanel>(root, "NewsList");
 			SettingsLayer = UiKit.Find<Grid>(root, "SettingsLayer");
 			SetFolder = UiKit.Find<TextBlock>(root, "SetFolder");
@@ -86,23 +85,23 @@ namespace Kingpin.Launcher
 			StartupBox = UiKit.Find<CheckBox>(root, "StartupBox");
 			AutoBox = UiKit.Find<CheckBox>(root, "AutoBox");
 
-			UiKit.Chrome(_w, UiKit.Find<System.Windows.FrameworkElement>(root, "TitleBar"), true);
-			UiKit.Find<System.Windows.Controls.Image>(root, "Emblem").Source = UiKit.Image("img/emblem.png");
-			UiKit.Find<System.Windows.Controls.Image>(root, "Wordmark").Source = UiKit.Image("img/wordmark.png");
+			UiKit.Chrome(_w, UiKit.Find<FrameworkElement>(root, "TitleBar"), true);
+			UiKit.Find<Image>(root, "Emblem").Source = UiKit.Image("img/emblem.png");
+			UiKit.Find<Image>(root, "Wordmark").Source = UiKit.Image("img/wordmark.png");
 			Art.Source = UiKit.Art("splash") ?? UiKit.Art(UiKit.ArtNames.FirstOrDefault() ?? "");
 			UiKit.PushIn(Art, 40);
 
-			var webBtn = UiKit.Find<System.Windows.Controls.Button>(root, "WebBtn");
+			var webBtn = UiKit.Find<Button>(root, "WebBtn");
 			webBtn.Content = Strings.T("nav.website").ToUpperInvariant();
 			webBtn.Click += (s, e) => UiKit.OpenUrl("https://www.game-site.example/");
-			var supportBtn = UiKit.Find<System.Windows.Controls.Button>(root, "SupportBtn");
+			var supportBtn = UiKit.Find<Button>(root, "SupportBtn");
 			supportBtn.Content = Strings.T("nav.support").ToUpperInvariant();
 			supportBtn.Click += (s, e) => UiKit.OpenUrl("https://www.game-site.example/support.html");
-			UiKit.Find<System.Windows.Controls.Button>(root, "SettingsBtn").Click += (s, e) => ShowSettings(true);
-			UiKit.Find<System.Windows.Controls.Button>(root, "MinBtn").Click += (s, e) => _w.WindowState = WindowState.Minimized;
+			UiKit.Find<Button>(root, "SettingsBtn").Click += (s, e) => ShowSettings(true);
+			UiKit.Find<Button>(root, "MinBtn").Click += (s, e) => _w.WindowState = WindowState.Minimized;
 			MaxBtn.Click += (s, e) => _w.WindowState = _w.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
 			_w.StateChanged += (s, e) => MaxBtn.Content = _w.WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
-			UiKit.Find<System.Windows.Controls.Button>(root, "CloseBtn").Click += (s, e) => _w.Close();
+			UiKit.Find<Button>(root, "CloseBtn").Click += (s, e) => _w.Close();
 			_w.Closing += (s, e) => { if (_work != null) _work.Cancel(); };
 
 			UiKit.Find<TextBlock>(root, "NewsTitle").Text = Strings.T("news.title");
@@ -140,7 +139,7 @@ namespace Kingpin.Launcher
 			if (await Task.Run(() => SelfUpdater.TryUpdate(_install, Program.Args, t => Ui(() => StatusText.Text = t), CancellationToken.None)))
 			{
 				// The new copy is running; this one bows out.
-				System.Windows.Application.Current.Shutdown();
+				Application.Current.Shutdown();
 				return;
 			}
 			Task.Run(() => Attribution.Report(_install, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
@@ -153,7 +152,7 @@ namespace Kingpin.Launcher
 			_busy = true;
 			SetButton(Strings.T("btn.wait"), false);
 			StatusText.Text = Strings.T("status.checking");
-			StatusText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["GoldHi"];
+			StatusText.Foreground = (Brush)Application.Current.Resources["GoldHi"];
 			_state = await Task.Run(() => _updater.Check());
 			_busy = false;
 			UpdateVersions();
@@ -168,7 +167,7 @@ namespace Kingpin.Launcher
 			Percent.Text = Detail.Text = "";
 			CancelBtn.Visibility = Visibility.Collapsed;
 			AnywayBtn.Visibility = Visibility.Collapsed;
-			StatusText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["GoldHi"];
+			StatusText.Foreground = (Brush)Application.Current.Resources["GoldHi"];
 			var m = _updater.Manifest;
 			switch (_state)
 			{
@@ -188,11 +187,11 @@ namespace Kingpin.Launcher
 					SetButton(Strings.T("btn.play"), true); break;
 				case GameState.Offline:
 					StatusText.Text = Strings.T("status.offline_none");
-					StatusText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Danger"];
+					StatusText.Foreground = (Brush)Application.Current.Resources["Danger"];
 					SetButton(Strings.T("btn.retry"), true); break;
 				default:
 					StatusText.Text = Strings.T("status.failed", _updater.Error);
-					StatusText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Danger"];
+					StatusText.Foreground = (Brush)Application.Current.Resources["Danger"];
 					SetButton(Strings.T("btn.retry"), true); break;
 			}
 		}
@@ -251,12 +250,12 @@ namespace Kingpin.Launcher
 			if (error != null)
 			{
 				StatusText.Text = error.Length == 0 ? Strings.T("status.cancelled") : Strings.T("status.failed", error);
-				StatusText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources[error.Length == 0 ? "Muted" : "Danger"];
+				StatusText.Foreground = (Brush)Application.Current.Resources[error.Length == 0 ? "Muted" : "Danger"];
 			}
 			else if (!string.IsNullOrEmpty(done) && _state == GameState.Ready)
 			{
 				StatusText.Text = done;
-				StatusText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Ok"];
+				StatusText.Foreground = (Brush)Application.Current.Resources["Ok"];
 			}
 		}
 
@@ -354,7 +353,7 @@ namespace Kingpin.Launcher
 			NewsList.Children.Clear();
 			if (_news.Count == 0)
 			{
-				NewsList.Children.Add(new TextBlock { Text = Strings.T("news.empty"), Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Muted"], TextWrapping = TextWrapping.Wrap });
+				NewsList.Children.Add(new TextBlock { Text = Strings.T("news.empty"), Foreground = (Brush)Application.Current.Resources["Muted"], TextWrapping = TextWrapping.Wrap });
 				return;
 			}
 			SetHeadline(_news[0]);
@@ -382,7 +381,7 @@ namespace Kingpin.Launcher
 
 		private void OpenHeadline(object s, RoutedEventArgs e) { UiKit.OpenUrl(HeadMore.Tag as string); }
 
-		private System.Windows.FrameworkElement NewsCard(NewsItem n, bool first)
+		private FrameworkElement NewsCard(NewsItem n, bool first)
 		{
 			var res = Application.Current.Resources;
 			var card = new Border
@@ -393,15 +392,15 @@ namespace Kingpin.Launcher
 				BorderThickness = new Thickness(first ? 1 : 0, 0, 0, 0),
 				Padding = new Thickness(14, 11, 14, 12),
 				Margin = new Thickness(0, 0, 4, 10),
-				Cursor = System.Windows.Input.Cursors.Hand
+				Cursor = Cursors.Hand
 			};
 			var stack = new StackPanel();
-			var meta = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
-			if (n.Tag.Length > 0) meta.Children.Add(new TextBlock { Text = n.Tag.ToUpperInvariant(), Style = (System.Windows.Style)res["Head"], FontSize = 11, Foreground = (System.Windows.Media.Brush)res["Gold"], Margin = new Thickness(0, 0, 10, 0) });
-			if (n.Date.Length > 0) meta.Children.Add(new TextBlock { Text = n.Date, FontSize = 11, Foreground = (System.Windows.Media.Brush)res["Muted"] });
+			var meta = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
+			if (n.Tag.Length > 0) meta.Children.Add(new TextBlock { Text = n.Tag.ToUpperInvariant(), Style = (Style)res["Head"], FontSize = 11, Foreground = (Brush)res["Gold"], Margin = new Thickness(0, 0, 10, 0) });
+			if (n.Date.Length > 0) meta.Children.Add(new TextBlock { Text = n.Date, FontSize = 11, Foreground = (Brush)res["Muted"] });
 			stack.Children.Add(meta);
-			stack.Children.Add(new TextBlock { Text = n.Title, Style = (System.Windows.Style)res["Head"], FontSize = 17, Foreground = (System.Windows.Media.Brush)res["Text"], TextWrapping = TextWrapping.Wrap });
-			if (n.Body.Length > 0) stack.Children.Add(new TextBlock { Text = n.Body, FontSize = 13, Foreground = (System.Windows.Media.Brush)res["Muted"], TextWrapping = TextWrapping.Wrap, MaxHeight = 54, TextTrimming = TextTrimming.WordEllipsis, Margin = new Thickness(0, 3, 0, 0) });
+			stack.Children.Add(new TextBlock { Text = n.Title, Style = (Style)res["Head"], FontSize = 17, Foreground = (Brush)res["Text"], TextWrapping = TextWrapping.Wrap });
+			if (n.Body.Length > 0) stack.Children.Add(new TextBlock { Text = n.Body, FontSize = 13, Foreground = (Brush)res["Muted"], TextWrapping = TextWrapping.Wrap, MaxHeight = 54, TextTrimming = TextTrimming.WordEllipsis, Margin = new Thickness(0, 3, 0, 0) });
 			card.Child = stack;
 			card.MouseEnter += (s, e) => card.Background = new SolidColorBrush(Color.FromArgb(0x77, 0x1A, 0x22, 0x36));
 			card.MouseLeave += (s, e) => card.Background = new SolidColorBrush(first ? Color.FromArgb(0x55, 0x1A, 0x22, 0x36) : Color.FromArgb(0x33, 0x1A, 0x22, 0x36));
@@ -417,7 +416,7 @@ namespace Kingpin.Launcher
 
 		private static readonly int[] Limits = { 0, 1, 2, 5, 10, 20, 50 };
 
-		private void BuildSettings(System.Windows.FrameworkElement root)
+		private void BuildSettings(FrameworkElement root)
 		{
 			UiKit.Find<TextBlock>(root, "SetTitle").Text = Strings.T("settings.title");
 			UiKit.Find<TextBlock>(root, "SetFolderLabel").Text = Strings.T("settings.folder").ToUpperInvariant();
@@ -454,10 +453,10 @@ namespace Kingpin.Launcher
 			AutoBox.IsChecked = _settings.GetBool("auto_update", true);
 			AutoBox.Click += (s, e) => { _settings.Set("auto_update", AutoBox.IsChecked == true); SaveSettings(); };
 
-			var moveBtn = UiKit.Find<System.Windows.Controls.Button>(root, "MoveBtn");
+			var moveBtn = UiKit.Find<Button>(root, "MoveBtn");
 			moveBtn.Content = Strings.T("settings.move");
 			moveBtn.Click += (s, e) => MoveGame();
-			var repairBtn = UiKit.Find<System.Windows.Controls.Button>(root, "RepairBtn");
+			var repairBtn = UiKit.Find<Button>(root, "RepairBtn");
 			repairBtn.Content = Strings.T("settings.repair");
 			repairBtn.Click += async (s, e) =>
 			{
@@ -469,20 +468,20 @@ namespace Kingpin.Launcher
 					return n != 0 ? (n >= 0 ? Strings.T("status.repaired", n) : Strings.T("status.updated", _updater.Current != null ? _updater.Current.Version : "")) : Strings.T("status.allgood");
 				});
 			};
-			var logsBtn = UiKit.Find<System.Windows.Controls.Button>(root, "LogsBtn");
+			var logsBtn = UiKit.Find<Button>(root, "LogsBtn");
 			logsBtn.Content = Strings.T("settings.logs");
 			logsBtn.Click += (s, e) => UiKit.OpenFolder(Install.SaveDir);
-			var launcherLogsBtn = UiKit.Find<System.Windows.Controls.Button>(root, "LauncherLogsBtn");
+			var launcherLogsBtn = UiKit.Find<Button>(root, "LauncherLogsBtn");
 			launcherLogsBtn.Content = Strings.T("settings.launcherlogs");
 			launcherLogsBtn.Click += (s, e) => UiKit.OpenFolder(_install.LogDir);
-			var uninstallBtn = UiKit.Find<System.Windows.Controls.Button>(root, "UninstallBtn");
+			var uninstallBtn = UiKit.Find<Button>(root, "UninstallBtn");
 			uninstallBtn.Content = Strings.T("settings.uninstall");
 			uninstallBtn.Click += (s, e) =>
 			{
 				try { Process.Start(new ProcessStartInfo(_install.LauncherPath, "--uninstall") { UseShellExecute = false }); Application.Current.Shutdown(); }
 				catch (Exception ex) { Log.Warn("uninstall: " + ex.Message); }
 			};
-			var doneBtn = UiKit.Find<System.Windows.Controls.Button>(root, "SetDone");
+			var doneBtn = UiKit.Find<Button>(root, "SetDone");
 			doneBtn.Content = Strings.T("settings.done");
 			doneBtn.Click += (s, e) => ShowSettings(false);
 		}

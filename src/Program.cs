@@ -21,8 +21,8 @@ namespace Kingpin.Launcher
     {
         public static string[] Args = new string[0];
 
-        private static System.Threading.Mutex _mutex;
-        private static System.Threading.EventWaitHandle _poke;
+        private static Mutex _mutex;
+        private static EventWaitHandle _poke;
         private static Install _install;
         public const string TicketFile = "launcher-ticket.txt";
 
@@ -111,7 +111,7 @@ namespace Kingpin.Launcher
         public static bool TakeSingleInstance(int waitMs = 0)
         {
             if (_install == null) return true;
-            _mutex = new System.Threading.Mutex(false, _install.MutexName);
+            _mutex = new Mutex(false, _install.MutexName);
             try
             {
                 if (_mutex.WaitOne(waitMs)) return true;
@@ -269,7 +269,7 @@ namespace Kingpin.Launcher
               Margin = new Thickness(0, 0, 0, 12), Visibility = Visibility.Collapsed };
             p.Children.Add(msg);
 
-            var row = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
+            var row = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             var cancel = new System.Windows.Controls.Button { Content = Strings.T("btn.cancel"), Style = (Style)res["LinkButton"], Margin = new Thickness(0, 0, 12, 0), FontSize = 15 };
             var go = new System.Windows.Controls.Button { Content = Strings.T("uninstall.go"), Style = (Style)res["GhostButton"], FontSize = 16 };
             row.Children.Add(cancel); row.Children.Add(go);

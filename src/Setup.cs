@@ -80,7 +80,7 @@ public sealed class SetupController
         E("DoneSub").Text = Strings.T("setup.done.sub");
         PillText.Text = Strings.T("setup.installing").ToUpperInvariant();
         DesktopBox.Content = Strings.T("setup.desktop");
-        SourceBox.Content = new TextBlock { Text = Strings.T("setup.source"), TextWrapping = System.Windows.TextWrapping.Wrap };
+        SourceBox.Content = new TextBlock { Text = Strings.T("setup.source"), TextWrapping = TextWrapping.Wrap };
         SourceBox.ToolTip = Strings.T("setup.source.tip");
         InstallBtn.Content = Strings.T("setup.install");
         PlayBtn.Content = Strings.T("setup.play");
@@ -141,12 +141,12 @@ public sealed class SetupController
         {
             var card = new Border
             {
-                CornerRadius = new System.Windows.CornerRadius(8),
+                CornerRadius = new CornerRadius(8),
                 Background = new SolidColorBrush(Color.FromArgb(0xB3, 0x11, 0x17, 0x27)),
                 BorderBrush = new SolidColorBrush(Color.FromArgb(0x66, 0x8F, 0x6D, 0x2C)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(16, 12, 16, 12),
-                Margin = new System.Windows.Thickness(0, 0, 12, 0),
+                Margin = new Thickness(0, 0, 12, 0),
             };
             var stack = new StackPanel();
             stack.Children.Add(new TextBlock
@@ -160,7 +160,7 @@ public sealed class SetupController
             {
                 Text = Strings.T("feat." + k + ".t"),
                 FontSize = 14,
-                TextWrapping = System.Windows.TextWrapping.Wrap,
+                TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 4, 0, 0),
                 Opacity = 0.9,
             });
@@ -311,7 +311,7 @@ public sealed class SetupController
                 version = updater.Current?.Version ?? updater.Manifest.Version;
                 Installer.WriteUninstallEntry(_install, version);
             }
-            catch (System.OperationCanceledException) { failure = new OperationCanceledException(); }
+            catch (OperationCanceledException) { failure = new OperationCanceledException(); }
             catch (Exception e) { Log.Error("setup: " + e); failure = e; }
         });
         _busy = false;

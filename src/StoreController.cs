@@ -191,12 +191,12 @@ namespace Kingpin.Launcher
             {
                 FontSize = code ? 22 : 16,
                 Padding = new Thickness(10, 7, 10, 7),
-                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x66, 0x1A, 0x22, 0x36)),
+                Background = new SolidColorBrush(Color.FromArgb(0x66, 0x1A, 0x22, 0x36)),
                 Foreground = (Brush)R["Text"],
                 CaretBrush = (Brush)R["GoldHi"],
                 BorderBrush = (Brush)R["Line"],
                 Margin = new Thickness(0, 0, 0, 12),
-                FontFamily = code ? (System.Windows.Media.FontFamily)R["HeadFont"] : (System.Windows.Media.FontFamily)R["Body"],
+                FontFamily = code ? (FontFamily)R["HeadFont"] : (FontFamily)R["Body"],
                 MaxLength = code ? 9 : 254,
             });
         }
@@ -416,13 +416,13 @@ namespace Kingpin.Launcher
         /// link to the page that explains it.</summary>
         void PaybackBanner()
         {
-            System.Windows.Media.Brush teal = (System.Windows.Media.Brush)R["Teal"];
+            Brush teal = (Brush)R["Teal"];
             var band = new Border
             {
                 CornerRadius = new CornerRadius(8), BorderBrush = teal,
                 BorderThickness = new Thickness(1), Padding = new Thickness(16, 10, 16, 10),
                 Margin = new Thickness(0, 4, 12, 8),
-                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x1A, 0x4F, 0xD1, 0xC5))
+                Background = new SolidColorBrush(Color.FromArgb(0x1A, 0x4F, 0xD1, 0xC5))
             };
             var row = new DockPanel();
             var badge = new TextBlock
@@ -446,13 +446,13 @@ namespace Kingpin.Launcher
             words.Children.Add(new TextBlock
             {
                 Text = Strings.T("store.payback.banner"), Style = (Style)R["Head"],
-                FontSize = 16, Foreground = (System.Windows.Media.Brush)R["Text"],
+                FontSize = 16, Foreground = (Brush)R["Text"],
                 TextWrapping = TextWrapping.Wrap
             });
             words.Children.Add(new TextBlock
             {
                 Text = Strings.T("store.payback.terms"),
-                FontSize = 12, Foreground = (System.Windows.Media.Brush)R["Muted"],
+                FontSize = 12, Foreground = (Brush)R["Muted"],
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0)
             });
             row.Children.Add(words);
@@ -482,7 +482,7 @@ namespace Kingpin.Launcher
             {
                 CornerRadius = new CornerRadius(8), BorderBrush = (Brush)R["Gold"], BorderThickness = new Thickness(1),
                 Padding = new Thickness(16, 12, 16, 12), Margin = new Thickness(0, 4, 0, 8),
-                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x33, 0xD9, 0xA6, 0x48))
+                Background = new SolidColorBrush(Color.FromArgb(0x33, 0xD9, 0xA6, 0x48))
             };
             var sp = new StackPanel();
             box.Child = sp;
@@ -520,18 +520,18 @@ namespace Kingpin.Launcher
             {
                 Width = 252, CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 12, 12),
                 ClipToBounds = true,
-                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xCC, 0x11, 0x17, 0x27)),
-                BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x66, 0x8F, 0x6D, 0x2C)),
+                Background = new SolidColorBrush(Color.FromArgb(0xCC, 0x11, 0x17, 0x27)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(0x66, 0x8F, 0x6D, 0x2C)),
                 BorderThickness = new Thickness(1),
             };
             var stack = new StackPanel();
             var art = new Grid() { Height = 118 };
             var img = PackArt(artKey);
-            art.Background = new System.Windows.Media.LinearGradientBrush(
-                System.Windows.Media.Color.FromRgb(0x2A, 0x20, 0x10),
-                System.Windows.Media.Color.FromRgb(0x0A, 0x0E, 0x1A), 90);
+            art.Background = new LinearGradientBrush(
+                Color.FromRgb(0x2A, 0x20, 0x10),
+                Color.FromRgb(0x0A, 0x0E, 0x1A), 90);
             if (img != null)
-                art.Children.Add(new Image { Source = img, Stretch = System.Windows.Media.Stretch.UniformToFill });
+                art.Children.Add(new Image { Source = img, Stretch = Stretch.UniformToFill });
             else
                 art.Children.Add(new Image { Source = UiKit.Image("img/emblem.png"), Width = 74, Height = 74, Opacity = 0.85 });
             stack.Children.Add(art);
@@ -880,7 +880,7 @@ namespace Kingpin.Launcher
             OpenDialog();
             if (res.Paid)
             {
-                Add(new TextBlock { Text = "\uE73E", FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"),
+                Add(new TextBlock { Text = "\uE73E", FontFamily = new FontFamily("Segoe MDL2 Assets"),
                     FontSize = 40, Foreground = (Brush)R["Ok"], Margin = new Thickness(0, 0, 0, 8) });
                 Title(Strings.T("buy.delivered"));
                 Line(res.Quantity + " × " + res.Name, "GoldHi", 18);
