@@ -504,8 +504,8 @@ namespace Kingpin.Launcher
             {
                 string tmp = gz + ".tmp";
                 using (FileStream o = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
-                using (GZipStream gz2 = new GZipStream(o, CompressionLevel.Optimal))
-                    gz2.Write(buf, off, n);
+                using (GZipStream gzip = new GZipStream(o, CompressionLevel.Optimal))
+                    gzip.Write(buf, off, n);
                 if (File.Exists(gz)) File.Delete(gz);
                 File.Move(tmp, gz);
                 NewBlobs.Add(sha);
