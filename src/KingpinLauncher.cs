@@ -102,7 +102,7 @@ namespace Kingpin.Launcher
             lock (_gate)
             {
                 if (Session == null || Session.DeviceId.Length == 0)
-                    Session = new Session { DeviceId = Kingpin.Launcher.Session.NewDeviceId() };
+                    Session = new Session { DeviceId = Session.NewDeviceId() };
                 if (Session.Tokens.Token.Length == 0)
                     Session.Tokens = Api.AuthenticateDevice(Session.DeviceId, Vars());
                 Save();
