@@ -45,7 +45,7 @@ namespace Kingpin.Launcher
 			Error = "";
 			Current = Installed.Read(Install.GameDir);
 			string error;
-			string text = Downloader.GetText(Config.GameManifestUrl, 65536, out error, true);
+			string text = Downloader.GetText(Config.GameManifestUrl, 64 * 1024, out error, true);
 			if (text == null)
 			{
 				Log.Warn("no game manifest (" + error + ")");
