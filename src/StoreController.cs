@@ -131,8 +131,8 @@ namespace Kingpin.Launcher
             var acct = Json.Sub(r, "account");
             AccName.Text = Json.Str(acct, "name");
             long t = Json.Long(r, "tokens");
-            AccTokens.Text = t.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
-            StoreBalance.Text = Strings.T("store.balance", t.ToString("N0", System.Globalization.CultureInfo.InvariantCulture));
+            AccTokens.Text = N(t);
+            StoreBalance.Text = Strings.T("store.balance", N(t));
         }
 
         // ------------------------------------------------------------- dialog
@@ -591,7 +591,7 @@ namespace Kingpin.Launcher
             CardTitle(b, Json.Str(it, "name"));
             long t = Json.Long(it, "tokens");
             long bonus = Json.Long(it, "bonus_pct");
-            CardLine(b, Strings.T("store.balance", t.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)), "GoldHi", 15);
+            CardLine(b, Strings.T("store.balance", N(t)), "GoldHi", 15);
             if (bonus > 0) CardLine(b, Strings.T("store.bonus", bonus), "Ok", 12);
             long pb = PaybackTokens(it);
             if (pb > 0) CardLine(b, Strings.T("store.payback.card", N(pb)), "Teal", 12);
@@ -660,9 +660,9 @@ namespace Kingpin.Launcher
                 string why = Json.Str(it, "offer_reason");
                 if (why.Length > 0) CardLine(b, why, "Muted", 12);
             }
-            CardLine(b, price.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + " Tokens   " + Strings.T("store.about", Pounds(Json.Long(it, "approx_pence"))), "GoldHi", 14);
+            CardLine(b, N(price) + " Tokens   " + Strings.T("store.about", Pounds(Json.Long(it, "approx_pence"))), "GoldHi", 14);
             if (usual > 0)
-                CardLine(b, Strings.T("store.usually", usual.ToString("N0", System.Globalization.CultureInfo.InvariantCulture),
+                CardLine(b, Strings.T("store.usually", N(usual),
                     DateTimeOffset.FromUnixTimeSeconds(Json.Long(it, "offer_ends_at")).ToLocalTime().ToString("dddd d MMMM", System.Globalization.CultureInfo.CurrentUICulture)), "Muted", 12);
 
             string value = Json.Str(it, "value_label");
@@ -695,7 +695,7 @@ namespace Kingpin.Launcher
                 b.Children.Add(more);
             }
 
-            var btn = CardButton(b, Strings.T("store.use", price.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)),
+            var btn = CardButton(b, Strings.T("store.use", N(price)),
                 Json.Bool(it, "token_available"), Json.Str(it, "token_blocked"));
             btn.Click += delegate { SpendDialog(it); };
             return card;
@@ -900,11 +900,11 @@ namespace Kingpin.Launcher
         {
             OpenDialog();
             long price = Json.Long(it, "token_price");
-            Title(Strings.T("buy.spend.title", price.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), Json.Str(it, "name")));
+            Title(Strings.T("buy.spend.title", N(price), Json.Str(it, "name")));
             foreach (string line in Json.Strings(it, "contents")) Line("• " + line, "Text", 13);
             var msg = Line("", "Danger");
             var row = Row();
-            var go = Btn(Strings.T("store.use", price.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)), "PlayButton", row, 17);
+            var go = Btn(Strings.T("store.use", N(price)), "PlayButton", row, 17);
             Btn(Strings.T("btn.cancel"), "LinkButton", row).Click += delegate { CloseDialog(); };
             string txn = "launcher-" + Guid.NewGuid().ToString("N");
             go.Click += async delegate
