@@ -107,8 +107,9 @@ namespace Kingpin.Launcher {
                 Directory.CreateDirectory(Path.GetDirectoryName(lnk));
                 Type t = Type.GetTypeFromProgID("WScript.Shell");
                 object shell = Activator.CreateInstance(t);
+                object sc = null;
                 try {
-                    object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null,
+                    sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null,
                         shell, new object[] { lnk });
                     Type st = sc.GetType();
                     st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { target });
@@ -116,8 +117,10 @@ namespace Kingpin.Launcher {
                     st.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { description });
                     st.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { target + ",0" });
                     st.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
-                } finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell); }
+                } finally {
+                    if (sc != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sc);
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+                }
                 Log.Info("shortcut " + lnk);
             } catch (Exception ex) { Log.Warn("shortcut " + lnk + ": " + ex.Message); }
         }

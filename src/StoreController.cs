@@ -837,6 +837,7 @@ namespace Kingpin.Launcher
                 // A link to any other host is refused rather than opened.
                 msg.Text = Strings.T("buy.badlink");
                 Log.Warn("checkout link refused (host)");
+                again.IsEnabled = true;
                 return;
             }
             OpenBrowser(url);
